@@ -233,12 +233,14 @@ static class Program {
     }
     Log("browser " + browser + " pid " + chosen.Id);
 
+    int ran = -1; // how long the started process ran, taken when its exit is first seen
     while (!stop) {
       Thread.Sleep(1000);
       if (!chosen.HasExited) continue;
-      // The started process is gone. If it exited right away it may have handed
-      // the window to an already running browser; then rely on the heartbeat.
-      bool dead = (Environment.TickCount - started > 15000) ||
+      if (ran < 0) ran = Environment.TickCount - started;
+      // The started process is gone. If it ran 15 s or less it may have handed the window to an
+      // already running browser; then rely on the heartbeat. After a longer run the window was closed.
+      bool dead = (ran > 15000) ||
                   (beatSeen && Environment.TickCount - lastBeat > 180000);
       if (dead) break;
     }
