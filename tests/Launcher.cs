@@ -16,7 +16,7 @@ sealed class Launcher : IDisposable {
   public readonly int Port = FreePort();
   public Process Proc;
   readonly StringBuilder output = new StringBuilder();
-  readonly List<int> browsers = new List<int>();
+  readonly HashSet<int> browsers = new HashSet<int>();
 
   static string FindRoot() {
     string d = AppContext.BaseDirectory;
@@ -58,6 +58,14 @@ sealed class Launcher : IDisposable {
     return this;
   }
 
+  // A start with the app window, as users start it, returning once the browser is started. It is
+  // also how the dialog tests start: Mono's first file dialog in a server-only run, where no window
+  // came before it, at times finds no X display.
+  public Launcher StartWindow(params string[] args) {
+    Answered().Start(args).BrowserPid();
+    return this;
+  }
+
   public string ReadData(string name) { return File.ReadAllText(Path.Combine(Data, name)); }
 
   // The pid that the launcher logged for the browser it started.
@@ -67,6 +75,16 @@ sealed class Launcher : IDisposable {
     int pid = int.Parse(m.Groups[2].Value);
     browsers.Add(pid);
     return pid;
+  }
+
+  // The Chrome stand-in of stubs/, started as another browser; what chromium logs is dropped.
+  public static Process Chrome(params string[] args) {
+    var psi = new ProcessStartInfo(Path.Combine(Root, "stubs", "Google", "Chrome", "Application", "chrome.exe")) {
+      RedirectStandardOutput = true, RedirectStandardError = true };
+    foreach (string a in args) psi.ArgumentList.Add(a);
+    var p = Process.Start(psi);
+    p.BeginErrorReadLine();
+    return p;
   }
 
   public string BrowserCommandLine(int pid) {

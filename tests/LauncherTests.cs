@@ -6,9 +6,12 @@ using Xunit;
 
 // One test a job of JOBS.md, through the built launcher as the start script runs it.
 public class LauncherTests {
+  // Mono keeps HKCU\Software\Classes\KEY in HOME, one values.xml a key.
+  static string RegFile(Launcher l, string key) {
+    return Path.Combine(l.Dir, ".mono", "registry", "CurrentUser", "software", "classes", key.ToLowerInvariant(), "values.xml");
+  }
   static string Reg(Launcher l, string key) {
-    string f = Path.Combine(l.Dir, ".mono", "registry", "CurrentUser", "software", "classes", key.ToLowerInvariant(), "values.xml");
-    return File.Exists(f) ? WebUtility.HtmlDecode(File.ReadAllText(f)) : null;
+    return File.Exists(RegFile(l, key)) ? WebUtility.HtmlDecode(File.ReadAllText(RegFile(l, key))) : null;
   }
   const string Mp3Verb = "SystemFileAssociations/.mp3/shell/AudioMaster";
   static readonly string Exe = Path.Combine(Launcher.Root, "src", "bin", "Debug", "net48", "AudioMaster.exe");
@@ -41,8 +44,7 @@ public class LauncherTests {
 
   [Fact] // job 2
   public void EdgeIsPreferredWithItsOwnProfile() {
-    using var l = new Launcher().Answered().Start("--edge");
-    l.BrowserPid();
+    using var l = new Launcher().StartWindow("--edge");
     Assert.Contains("msedge.exe", l.ReadData("launcher.log"));
     Launcher.WaitFor(() => Directory.Exists(Path.Combine(l.Data, "profile")));
     Assert.False(Directory.Exists(Path.Combine(l.Data, "profile-chrome")));
@@ -64,11 +66,7 @@ public class LauncherTests {
     using var l = new Launcher();
     Wav(l.Dir, "song.wav");
     l.Start("--no-browser", "--tier=free", "song.wav");
-    var psi = new ProcessStartInfo(Path.Combine(Launcher.Root, "stubs", "Google", "Chrome", "Application", "chrome.exe")) { RedirectStandardOutput = true, RedirectStandardError = true };
-    foreach (string a in new[] { "--headless", "--user-data-dir=" + Path.Combine(l.Dir, "headless"), "--virtual-time-budget=5000", "--dump-dom", "http://127.0.0.1:" + l.Port + "/" }) psi.ArgumentList.Add(a);
-    using var c = Process.Start(psi);
-    c.ErrorDataReceived += (s, e) => { };
-    c.BeginErrorReadLine();
+    using var c = Launcher.Chrome("--headless", "--user-data-dir=" + Path.Combine(l.Dir, "headless"), "--virtual-time-budget=5000", "--dump-dom", "http://127.0.0.1:" + l.Port + "/");
     string dom = c.StandardOutput.ReadToEnd();
     Assert.Contains("<small id=\"ver\">4.9.1 · free</small>", dom);
     Assert.Contains("<div id=\"name\">song.wav</div>", dom);
@@ -95,17 +93,15 @@ public class LauncherTests {
 
   [Fact] // job 9: register, repoint at start, unregister
   public void RegisterPointsExplorerVerbAtThisCopy() {
-    using var l = new Launcher().Answered();
-    l.Start("--register");
+    using var l = new Launcher().Start("--register");
     Launcher.Answer("Audio Master");
     Assert.True(l.Proc.WaitForExit(10000));
     Assert.Contains("Open with Audio Master", Reg(l, Mp3Verb));
     Assert.Contains("\"" + Exe + "\" \"%1\"", Reg(l, Mp3Verb + "/command"));
     Assert.Contains("\"" + Exe + "\" \"%1\"", Reg(l, "Applications/AudioMaster.exe/shell/open/command"));
-    string command = Path.Combine(l.Dir, ".mono", "registry", "CurrentUser", "software", "classes", "systemfileassociations", ".mp3", "shell", "audiomaster", "command", "values.xml");
+    string command = RegFile(l, Mp3Verb + "/command");
     File.WriteAllText(command, File.ReadAllText(command).Replace(Exe, "/elsewhere/AudioMaster.exe"));
-    l.Start();
-    l.BrowserPid();
+    l.StartWindow();
     Assert.Contains("\"" + Exe + "\" \"%1\"", Reg(l, Mp3Verb + "/command"));
     l.Proc.Kill();
     l.Start("--unregister");
@@ -132,8 +128,7 @@ public class LauncherTests {
 
   [Fact] // job 11, as far as it runs here: the running launcher takes files with the session's token
   public void QueueTakesFilesFromASecondLaunch() {
-    using var l = new Launcher().Answered().Start();
-    l.BrowserPid();
+    using var l = new Launcher().StartWindow();
     string[] session = l.ReadData("session.txt").Split('\n');
     string song = Wav(l.Dir, "song.wav");
     Assert.Equal(403, l.Post("/__queue?path=" + Uri.EscapeDataString(song), null).Code);
@@ -173,21 +168,20 @@ public class LauncherTests {
 
   [Fact] // job 14: the place the page posts is where the next start opens the window
   public void WindowOpensWhereThePagePutIt() {
-    using var l = new Launcher().Answered().Start("--no-browser");
+    using var l = new Launcher().Start("--no-browser");
     string token = l.Token();
     l.Post("/__winpos?x=30&y=40&w=800&h=600&max=0", token);
     l.Post("/__winpos?x=1&y=1&w=300&h=300&max=0", token); // too small to keep
     Assert.Equal("30,40,800,600,0", l.ReadData("window.txt"));
     l.Proc.Kill();
-    l.Start();
-    string cmd = l.BrowserCommandLine(l.BrowserPid());
+    string cmd = l.BrowserCommandLine(l.StartWindow().BrowserPid());
     Assert.Contains("--window-position=30,40 --window-size=800,600 ", cmd);
     Assert.DoesNotContain("--start-maximized", cmd);
   }
 
   [Fact] // job 15: the open dialog's file streams to the page
   public void OpenPickStreamsTheChosenFile() {
-    using var l = new Launcher().Start("--no-browser");
+    using var l = new Launcher().StartWindow();
     string token = l.Token();
     string song = Wav(l.Dir, "tone.wav", 300000);
     var pick = Task.Run(() => l.Post("/__openpick", token));
@@ -235,7 +229,7 @@ public class LauncherTests {
 
   [Fact] // job 17
   public void SaveWritesExactlyTheBodyOnce() {
-    using var l = new Launcher().Start("--no-browser");
+    using var l = new Launcher().StartWindow();
     var bytes = File.ReadAllBytes(Wav(l.Dir, "in.wav", 100000));
     var (sid, path) = Save(l, l.Token(), bytes);
     Assert.NotNull(sid);
@@ -245,7 +239,7 @@ public class LauncherTests {
 
   [Fact] // job 18
   public void RevealShowsTheSavedFileInExplorer() {
-    using var l = new Launcher().Start("--no-browser");
+    using var l = new Launcher().StartWindow();
     string token = l.Token();
     var (sid, path) = Save(l, token, new byte[] { 1, 2, 3 });
     Assert.Equal("{\"error\":\"unknown\"}", l.Post("/__reveal?s=99", token).Text);
@@ -268,12 +262,8 @@ public class LauncherTests {
   public void HandOffKeepsServingWhileThePageBeats() {
     using var l = new Launcher().Answered();
     string profile = Path.Combine(l.Data, "profile-chrome");
-    var psi = new ProcessStartInfo(Path.Combine(Launcher.Root, "stubs", "Google", "Chrome", "Application", "chrome.exe")) { RedirectStandardError = true };
-    psi.ArgumentList.Add("--user-data-dir=" + profile);
-    psi.ArgumentList.Add("about:blank");
-    using var running = Process.Start(psi);
+    using var running = Launcher.Chrome("--user-data-dir=" + profile, "about:blank");
     l.KeepBrowser(running);
-    running.BeginErrorReadLine();
     Launcher.WaitFor(() => Directory.Exists(profile) && Directory.GetFileSystemEntries(profile, "SingletonLock").Length > 0);
     var started = Stopwatch.StartNew();
     l.Start();
