@@ -9,7 +9,6 @@
 #include <sys/syscall.h>
 
 void *FindWindow(const void *cls, const void *title) { return 0; }
-void *FindWindowW(const void *cls, const void *title) { return 0; }
 void *GetForegroundWindow(void) { return 0; }
 int SetForegroundWindow(void *h) { return 0; }
 int ShowWindow(void *h, int cmd) { return 0; }

@@ -26,8 +26,7 @@
     last = q;
     am.call("/__winpos?" + q, { method: "POST", keepalive: closing }).catch(function () {});
   }
-  // Browsers tell of a resize but not of a move, so the place is also checked every two seconds.
+  // Browsers tell of a resize but not of a move, so the place is checked every two seconds.
   setInterval(place, 2000);
-  window.addEventListener("resize", function () { place(false); });
   window.addEventListener("pagehide", function () { last = ""; place(true); });
 })();
