@@ -939,19 +939,19 @@ static class Program {
           return;
         }
         if (method != "GET" && method != "HEAD") { Send(ns, 405, "text/plain", Encoding.ASCII.GetBytes("method not allowed")); return; }
-        bool head_only = (method == "HEAD");
+        bool headOnly = method == "HEAD";
         // The CSP header is sent only with the page itself.
-        if (p == "/" || p == "/index.html") { Send(ns, 200, "text/html; charset=utf-8", indexHtml, Csp, head_only); return; }
-        if (p == "/__alive") { lastBeat = Environment.TickCount; beatSeen = true; Send(ns, 204, "text/plain", new byte[0], null, head_only); return; }
-        if (p == "/favicon.ico") { SendFile(ns, "icon.ico", "image/x-icon", head_only); return; }
+        if (p == "/" || p == "/index.html") { Send(ns, 200, "text/html; charset=utf-8", indexHtml, Csp, headOnly); return; }
+        if (p == "/__alive") { lastBeat = Environment.TickCount; beatSeen = true; Send(ns, 204, "text/plain", new byte[0], null, headOnly); return; }
+        if (p == "/favicon.ico") { SendFile(ns, "icon.ico", "image/x-icon", headOnly); return; }
         string name = p.TrimStart('/');
         string mime = null;
         // Only these names are served from the resources. index.html and shim.js are never sent
         // raw, only through the injected page.
         if (name == "engine-worker.js" || name == "lame.all.js" || name == "mp3-export.js") mime = "application/javascript; charset=utf-8";
         else if (name == "LAME-NOTICE.txt" || name == "LGPL-3.0.txt" || name=="GPL-3.0.txt") mime = "text/plain; charset=utf-8";
-        if (mime == null || !files.ContainsKey(name)) { Send(ns, 404, "text/plain", Encoding.ASCII.GetBytes("not found"), null, head_only); return; }
-        SendFile(ns, name, mime, head_only);
+        if (mime == null || !files.ContainsKey(name)) { Send(ns, 404, "text/plain", Encoding.ASCII.GetBytes("not found"), null, headOnly); return; }
+        SendFile(ns, name, mime, headOnly);
       } catch {
       }
     }
