@@ -863,7 +863,7 @@ static class Program {
         while (got < length) {
           // Each read asks for at most the bytes still missing, so it never takes data beyond
           // Content-Length.
-          int n = ns.Read(buf, 0, (int)Math.Min((long)buf.Length, length - got));
+          int n = ns.Read(buf, 0, (int)Math.Min(buf.Length, length - got));
           // If the connection closes early, this throws. The catch deletes the .part file, and the
           // destination is never touched.
           if (n <= 0) throw new IOException("upload cut short");
