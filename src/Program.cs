@@ -479,7 +479,7 @@ static class Program {
     return path;
   }
 
-  // ---------- open (4.8) ----------
+  // ---------- open ----------
 
   static readonly string[] AudioExts = new string[] { ".mp3", ".wav", ".flac", ".m4a", ".aac", ".ogg", ".opus", ".wma", ".aif", ".aiff", ".mp4", ".webm" };
 
@@ -640,7 +640,7 @@ static class Program {
         Thread t = new Thread(delegate() {
           // Reading Handle creates the window on this thread, so BeginInvoke and Invoke from other
           // threads run here.
-          notifyCtl = new Control(); IntPtr pin = notifyCtl.Handle; // create the window handle on this thread
+          notifyCtl = new Control(); IntPtr pin = notifyCtl.Handle;
           tray = new NotifyIcon();
           try {
             MemoryStream ms = new MemoryStream(files["icon.ico"]);
@@ -712,7 +712,7 @@ static class Program {
   // control endpoints (token-gated); saves go through HandleSave
   static void HandleApi(NetworkStream ns, string method, string path, string target) {
     bool post = method == "POST";
-    // ---- open / file (4.8) ----
+    // ---- open / file ----
     if (path == "/__openpick") {
       if (post) {
         string p = PickOpenPath(QueryValue(target, "title"));
